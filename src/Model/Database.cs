@@ -1,0 +1,21 @@
+namespace Installer.Model
+{
+    public class Database
+    {
+        public string Name { get; set; }
+
+        public string Host { get; set; }
+
+        public string Port { get; set; }
+
+        public STATUS_DB Status { get; set; }
+
+        /// <summary>
+        /// A new database always starts awaiting.
+        /// </summary>
+        public Database()
+        {
+            Status = STATUS_DB.AGUARDANDO;
+        }
+    }
+}

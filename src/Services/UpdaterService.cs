@@ -1,0 +1,46 @@
+using Installer.Classes;
+using Installer.Dto;
+using Newtonsoft.Json;
+using NLog;
+using System;
+using System.Net.Http;
+using System.Threading.Tasks;
+
+namespace Installer.Services
+{
+    public class UpdaterService
+    {
+        private static readonly ILogger logger = LoggerService.GetLogger<UpdaterService>();
+
+        private async Task<UpdaterStatus> LocalServiceInstalled()
+        {
+            try
+            {
+                using (var httpClient = new HttpClient())
+                {
+                    string updaterConnection = $"http://127.0.0.1:8766/json-webscript/statusupdater";
+                    var result = await Requests.PostAsync(updaterConnection, "");
+
+                    return JsonConvert.DeserializeObject<UpdaterStatus>(result);
+                }
+            }
+            catch (Exception e)
+            {
+                logger.Error(e, "Erro ao tentar localizar o serviço do Updater");
+                return null;
+            }
+        }
+
+        public async Task<bool> NeedInstall()
+        {
+            var settings = SettingsService.GetSettings();
+            var updater = await LocalServiceInstalled();
+            if (updater == null) return true;
+
+            logger.Info("Updater -> versao instalada " + updater.StatusUpdaterResult.Configuracao.Versao + ", versão liberada " + settings.minUpdater);
+
+            return Utils.VersionIsGreater(settings.minUpdater, updater.StatusUpdaterResult.Configuracao.Versao);
+        }
+
+    }
+}
