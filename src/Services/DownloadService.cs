@@ -66,7 +66,7 @@ namespace Installer.Services
                 foreach (var produto in linha.Members)
                 {
                     if (filterProduct != null && produto.Name != filterProduct) continue;
-                    if (produto.Status != STATUS.NULO) continue;
+                    if (produto.Status != STATUS.AGUARDANDO) continue;
                     if (!isSilentMode) OnProductsDownload(STATUS.BAIXANDO, null, produto, linha.Name);
                     var fullPath = string.Format("{0}\\{1}.exe", DownloadPath, produto.IdVersao);
 

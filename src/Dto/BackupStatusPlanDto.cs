@@ -1,0 +1,7 @@
+namespace Installer.Dto
+{
+    public class BackupStatusPlanDto
+    {
+        public long size { get; set; }
+    }
+}

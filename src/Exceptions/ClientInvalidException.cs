@@ -1,0 +1,16 @@
+using System;
+
+namespace Installer.Exceptions
+{
+    public class ClientInvalidException : Exception
+    {
+        public string codigoCRM { get; private set; }
+        public string cnpj { get; private set; }
+
+        public ClientInvalidException(string message, string crm, string cnpj) : base(message)
+        {
+            codigoCRM = crm;
+            this.cnpj = cnpj;
+        }
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Installer.Exceptions
+{
+    public class PostgreSQLServiceException : Exception
+    {
+        public PostgreSQLServiceException(string message) : base(message) { }
+    }
+}
