@@ -24,9 +24,8 @@ namespace Installer.Services
                 var json = Requests.Get(url);
                 settings = JsonConvert.DeserializeObject<SettingsDto>(json);
             }
-            catch (HttpRequestException e)
+            catch (WebException webEx)
             {
-                var webEx = e.InnerException as WebException;
                 if (webEx.Response is HttpWebResponse response && response.StatusCode == HttpStatusCode.ProxyAuthenticationRequired)
                 {
                     throw new APIProxyRequiredException("Autenticação de proxy necessária");
@@ -37,7 +36,7 @@ namespace Installer.Services
                     throw new APIProxyRequiredException("Autenticação de proxy inválida");
                 }
 
-                logger.Error(e, "Erro ao consultar as configurações publicadas na Amazon.");
+                logger.Error(webEx, "Erro ao consultar as configurações publicadas na Amazon.");
                 settings.UseDefault();
             }
             catch (Exception e)

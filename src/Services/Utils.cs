@@ -61,6 +61,16 @@ namespace Installer.Services
                 return Regex.Replace(text, "[^0-9a-zA-Z]+", "");
         }
 
+        /// <summary>
+        /// INSTALLER_SERVER_URL, when set, takes the place of the remote hosts (scheme, host and
+        /// port), keeping each path: tests point it at a fake on this machine.
+        /// </summary>
+        private static string ServerUrl(string url)
+        {
+            var server = Environment.GetEnvironmentVariable("INSTALLER_SERVER_URL");
+            return string.IsNullOrWhiteSpace(server) ? url : server.TrimEnd('/') + new Uri(url).AbsolutePath.TrimEnd('/');
+        }
+
         public static bool IsEnvStaging()
         {
             return GetEnvMode() == "STAGING";
@@ -81,39 +91,39 @@ namespace Installer.Services
         {
             if(IsEnvStaging() || IsEnvQA())
             {
-                return "https://s3.us-east-1.amazonaws.com/update-center-drive.software-vendor.example/00-installer/HML/settings.json";
+                return ServerUrl("https://s3.us-east-1.amazonaws.com/update-center-drive.software-vendor.example/00-installer/HML/settings.json");
             }
 
-            return "https://s3.amazonaws.com/update-center-drive.software-vendor.example/00-installer/settings.json";
+            return ServerUrl("https://s3.amazonaws.com/update-center-drive.software-vendor.example/00-installer/settings.json");
         }
         public static string GetMSInstallerUrl()
         {
             if (IsEnvStaging())
             {
-                return "https://api-installer-staging.software-vendor.example";
+                return ServerUrl("https://api-installer-staging.software-vendor.example");
             }
             else if (IsEnvQA())
             {
-                return "https://api-installer-review.software-vendor.example";
+                return ServerUrl("https://api-installer-review.software-vendor.example");
             }
-            return "https://updatecenter.software-vendor.example";
+            return ServerUrl("https://updatecenter.software-vendor.example");
         }
         public static string GetBackupServerUrl()
         {
             if (IsEnvStaging() || IsEnvQA())
             {
-                return "https://backup-server-staging.software-vendor.example";
+                return ServerUrl("https://backup-server-staging.software-vendor.example");
             }
-            return "https://api-backup.software-vendor.example";
+            return ServerUrl("https://api-backup.software-vendor.example");
         }
 
         public static string GetPostgresUrl()
         {
             if (IsEnvStaging() || IsEnvQA())
             {
-                return "https://s3.us-east-1.amazonaws.com/update-center-drive.software-vendor.example/00-installer/HML";
+                return ServerUrl("https://s3.us-east-1.amazonaws.com/update-center-drive.software-vendor.example/00-installer/HML");
             }
-            return "https://s3.amazonaws.com/update-center-drive.software-vendor.example/00-installer";
+            return ServerUrl("https://s3.amazonaws.com/update-center-drive.software-vendor.example/00-installer");
         }
 
         public static bool VersionIsGreater(string versionBigger, string versionSmaller)
