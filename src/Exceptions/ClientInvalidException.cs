@@ -5,12 +5,10 @@ namespace Installer.Exceptions
     public class ClientInvalidException : Exception
     {
         public string codigoCRM { get; private set; }
-        public string cnpj { get; private set; }
 
         public ClientInvalidException(string message, string crm, string cnpj) : base(message)
         {
             codigoCRM = crm;
-            this.cnpj = cnpj;
         }
     }
 }
