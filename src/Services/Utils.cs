@@ -198,6 +198,8 @@ namespace Installer.Services
         {
             var services = ServiceController.GetServices();
             var service = Array.Find(services, c => c.ServiceName.Equals(serviceName));
+            // Not installed: nothing to start.
+            if (service == null) return;
 
             if (service.CanStop)
             {

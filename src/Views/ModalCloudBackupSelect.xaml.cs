@@ -29,13 +29,12 @@ namespace Installer.Views
             var service = new BackupService();
             var backups = service.GetCloudBackupFiles(crm);
 
-            // With no backups the dialog closes itself while still inside the constructor, so the
-            // caller gets DialogResult false.
+            // With no backups the dialog closes itself once shown, so the caller's ShowDialog
+            // returns false.
             if (backups.Count == 0)
             {
                 MessageBox.Show("Não foram encontrados backups armazenados na nuvem do Mellevia Backup.", "Atenção");
-                DialogResult = false;
-                Close();
+                Loaded += (sender, e) => DialogResult = false;
             }
             else
             {

@@ -54,7 +54,8 @@ namespace Installer.Views
         {
             get
             {
-                return (ViewModel)this.DataContext;
+                // Read on the UI thread: StartRestore's fallback reads it from the thread pool.
+                return (ViewModel)this.Dispatcher.Invoke(() => this.DataContext);
             }
         }
 
@@ -204,9 +205,10 @@ namespace Installer.Views
                 }
             }
 
-            // OnAllProductsInstalled fires each time the counts match. A product already skipped
-            // as up to date counts toward this too.
-            AllProductsInstalled = this.TotalProdutosInstalados == this.TotalProdutos;
+            // OnAllProductsInstalled fires each time the counts match, once products are counted:
+            // Mellevia Backup installed for a default database comes before the count. A product
+            // already skipped as up to date counts toward this too.
+            AllProductsInstalled = this.TotalProdutos > 0 && this.TotalProdutosInstalados == this.TotalProdutos;
             if (AllProductsInstalled) this.OnAllProductsInstalled();
         }
 
