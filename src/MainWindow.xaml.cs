@@ -61,7 +61,8 @@ namespace Installer
 
                 // Fecha a janela se o usuário não tiver 
                 // permissões de Administrador
-                Close();
+                // Closed once App has shown it: a window closed in its constructor can't be shown.
+                Dispatcher.BeginInvoke(new Action(Close));
             }
         }
 

@@ -32,10 +32,10 @@ namespace Installer.Model
 
         private static DateTime ExtractDateBackupFromFilename(string filename)
         {
-            // The date is parsed only from the first match and split on '.', so separators other
-            // than dots leave too few parts and fail; no match throws.
+            // The date is parsed only from the first match and split on any of the separators the
+            // pattern accepts; no match throws.
             MatchCollection m = Regex.Matches(filename, @"[0-9]{4}([\-/ \.])[0-9]{2}[\-/ \.][0-9]{2}([\-/ \.])[0-9]{2}([\-/ \.])[0-9]{2}([\-/ \.])[0-9]{2}");
-            var splits = m[0].Value.Split('.');
+            var splits = m[0].Value.Split('-', '/', ' ', '.');
             return new DateTime(Int32.Parse(splits[0]), Int32.Parse(splits[1]), Int32.Parse(splits[2]), Int32.Parse(splits[3]), Int32.Parse(splits[4]), Int32.Parse(splits[5]));
         }
 

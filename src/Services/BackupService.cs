@@ -42,8 +42,9 @@ namespace Installer.Services
             {
                 string msgError = "Não foi obter os arquivos de backups da nuvem.";
                 HttpWebResponse resp = ex.Response as HttpWebResponse;
-                if (resp != null && (resp.StatusCode == HttpStatusCode.NotFound || resp.StatusCode == HttpStatusCode.BadRequest))
-                    msgError = new StreamReader(resp.GetResponseStream()).ReadToEnd();
+                using (resp)
+                    if (resp != null && (resp.StatusCode == HttpStatusCode.NotFound || resp.StatusCode == HttpStatusCode.BadRequest))
+                        msgError = new StreamReader(resp.GetResponseStream()).ReadToEnd();
 
                 throw new APIComunicationException(msgError);
             }
@@ -67,7 +68,7 @@ namespace Installer.Services
         /// <summary>
         /// Salva a connection string do banco de dados no Mellevia Backup
         /// </summary>
-        private void SaveConfigDatabase(string crm, string dbConnection)
+        private async Task SaveConfigDatabase(string crm, string dbConnection)
         {
             try
             {
@@ -75,7 +76,7 @@ namespace Installer.Services
                 string json = JsonConvert.SerializeObject(config);
 
                 //Salva no arquivo de configuração do service do backup a  nova string de connection
-                Requests.PostAsync("http://127.0.0.1:8768/v1/configs", json, DictCRM(crm));
+                await Requests.PostAsync("http://127.0.0.1:8768/v1/configs", json, DictCRM(crm));
             }
             catch (Exception ex)
             {
@@ -98,8 +99,9 @@ namespace Installer.Services
             {
                 string message = "Serviço do Mellevia Backup não está instalado ou não está ativo.";
                 HttpWebResponse response = ex.Response as HttpWebResponse;
-                if (response != null)
-                    message = new StreamReader(response.GetResponseStream()).ReadToEnd();
+                using (response)
+                    if (response != null)
+                        message = new StreamReader(response.GetResponseStream()).ReadToEnd();
                 logger.Error(ex, message);
                 return null;
             }
@@ -111,6 +113,8 @@ namespace Installer.Services
         }
 
         private bool forceCloseSocket = false;
+        // Cancelled with forceCloseSocket, so a receive waiting on a service that sends nothing ends.
+        private readonly CancellationTokenSource cancelSocket = new CancellationTokenSource();
 
         private async Task<string> ExecutePostRestore(string json, string crm)
         {
@@ -125,6 +129,7 @@ namespace Installer.Services
             {
                 logger.Error(ex, $"Erro no processo de restauração do Mellevia Backup");
                 forceCloseSocket = true;
+                cancelSocket.Cancel();
                 throw new BackupServiceComunicationException(ex.Message);
             }
         }
@@ -173,7 +178,7 @@ namespace Installer.Services
                 bool restoreResult = await WatchRestoreSocket(isCloudType, onChangeStatus);
                 //salvar configs para agendar backup
                 if (restoreResult)
-                    SaveConfigDatabase(crm, dbConn);
+                    await SaveConfigDatabase(crm, dbConn);
 
                 if (!restoreResult && taskPost.IsCompleted && taskPost.IsFaulted)
                     throw taskPost.Exception;
@@ -183,13 +188,14 @@ namespace Installer.Services
             catch (WebException webEx)
             {
                 HttpWebResponse response = webEx.Response as HttpWebResponse;
-                if (response != null)
-                {
-                    string resMessage = new StreamReader(response.GetResponseStream()).ReadToEnd();
-                    logger.Error($"Mellevia Backup retornou erro na chamada do restore para o banco {dbConnection.dbname} - {bkpFile}");
-                    logger.Error($"{response.StatusCode} - {resMessage}");
-                    logger.Error($"Tente realizar o restore pela interface padrão do Mellevia Backup");
-                }
+                using (response)
+                    if (response != null)
+                    {
+                        string resMessage = new StreamReader(response.GetResponseStream()).ReadToEnd();
+                        logger.Error($"Mellevia Backup retornou erro na chamada do restore para o banco {dbConnection.dbname} - {bkpFile}");
+                        logger.Error($"{response.StatusCode} - {resMessage}");
+                        logger.Error($"Tente realizar o restore pela interface padrão do Mellevia Backup");
+                    }
                 return false;
             }
             catch (BackupRestoreException restoreEx)
@@ -305,7 +311,7 @@ namespace Installer.Services
                     WebSocketReceiveResult result;
                     do
                     {
-                        result = await ws.ReceiveAsync(buffer, CancellationToken.None);
+                        result = await ws.ReceiveAsync(buffer, cancelSocket.Token);
                         memoryStream.Write(buffer.Array, buffer.Offset, result.Count);
                     }
                     while (!result.EndOfMessage);
@@ -373,7 +379,7 @@ namespace Installer.Services
         private WebSocket GetSocketClient()
         {
             var os = Environment.OSVersion.Version;
-            if (os.Major >= 6 && os.Minor > 1) //maior que windows 7
+            if (os.Major > 6 || os.Major == 6 && os.Minor > 1) //maior que windows 7
             {
                 return new ClientWebSocket();
             }
@@ -432,11 +438,16 @@ namespace Installer.Services
         }
 
         private static BackupStorageDto storage = null;
+        private static string storageCrm = null;
 
         public static BackupStorageDto GetPlan(string crm)
         {
-            if (storage != null)
+            // Only an active plan is kept, and only for its own customer: until then the service
+            // is asked again, as WaitServicePlanActive expects.
+            if (storage != null && storage.size > 0 && storageCrm == crm)
                 return storage;
+            storage = null;
+            storageCrm = crm;
             try
             {
                 string json = Requests.Get("http://127.0.0.1:8768/v1/storage", null, DictCRM(crm));

@@ -41,9 +41,9 @@ namespace Installer.Services
         {
             try
             {
-                var mb = fileSizeBytes / 1024 / 1024;
-                var seconds = downloadTimeMs / 1000;
-                double speed = (double)mb / seconds;
+                var mb = fileSizeBytes / 1024.0 / 1024.0;
+                var seconds = downloadTimeMs / 1000.0;
+                double speed = mb / seconds;
 
                 return $"{speed:F} MB/s";
             }

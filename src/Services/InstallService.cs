@@ -75,14 +75,16 @@ namespace Installer.Services
 
         public void Install(string fullPath, string args, bool useTimeout = true)
         {
-            var p = Process.Start(fullPath, args);
-            if (useTimeout)
+            using (var p = Process.Start(fullPath, args))
             {
-                var timeout = 1000 * 60 * 10; //10 minutos
-                p.WaitForExit(timeout);
+                if (useTimeout)
+                {
+                    var timeout = 1000 * 60 * 10; //10 minutos
+                    p.WaitForExit(timeout);
+                }
+                else p.WaitForExit();
+                if (!p.HasExited) throw new InstallTimeoutException();
             }
-            else p.WaitForExit();
-            if (!p.HasExited) throw new InstallTimeoutException();
         }
     }
 }

@@ -46,6 +46,7 @@ namespace Installer.Services
                     {
                         error += " - " + new StreamReader(response.GetResponseStream()).ReadToEnd();
                     }
+                    response.Close();
                 }
 
                 throw new APIComunicationException(error);
@@ -93,6 +94,7 @@ namespace Installer.Services
                     {
                         error += " - " + new StreamReader(response.GetResponseStream()).ReadToEnd();
                     }
+                    response.Close();
                 }
 
                 throw new APIComunicationException(error);

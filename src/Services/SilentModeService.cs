@@ -127,6 +127,7 @@ namespace Installer.Services
                     downloadInfo.ForEach((info) =>
                     {
                         var produtoDownload = linha.Members.FirstOrDefault(m => m.IdAplicativoUPDC == info.aplicativo.id);
+                        if (produtoDownload == null) return;
 
                         produtoDownload.Versao = info.versao.numero;
                         produtoDownload.UrlDownload = info.versao.urlDownload;

@@ -18,16 +18,18 @@ namespace Installer.Services
         private static RegistryKey RegeditKey(string keyPath, bool writable = false, bool forceCreate = false)
         {
             var view = Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32;
-            var x64 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view);
-            var key = x64.OpenSubKey(keyPath, writable);
-
-            if (key is null & forceCreate)
+            using (var x64 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view))
             {
-                x64.CreateSubKey(keyPath);
-                key = x64.OpenSubKey(keyPath, writable);
-            }
+                var key = x64.OpenSubKey(keyPath, writable);
 
-            return key;
+                if (key is null & forceCreate)
+                {
+                    x64.CreateSubKey(keyPath)?.Dispose();
+                    key = x64.OpenSubKey(keyPath, writable);
+                }
+
+                return key;
+            }
         }
 
         private static string GetEnvMode()
@@ -43,8 +45,8 @@ namespace Installer.Services
 
         public static object GetRegeditValue(string keyPath, string keyName)
         {
-            var key = RegeditKey(keyPath, forceCreate: true);
-            return key?.GetValue(keyName);
+            using (var key = RegeditKey(keyPath, forceCreate: true))
+                return key?.GetValue(keyName);
         }
 
         public static void SetRegeditValue(string keyPath, string keyName, string value)
@@ -185,28 +187,37 @@ namespace Installer.Services
         {
             string _keyPath = Environment.Is64BitOperatingSystem ? "SOFTWARE\\WOW6432Node\\TurboPower\\FlashFiler\\Client Configuration" : "SOFTWARE\\TurboPower\\FlashFiler\\Client Configuration";
 
-            RegistryKey key = RegeditKey(_keyPath, writable: true, forceCreate: true);
-
-            key.SetValue("ProviderName", providerName, RegistryValueKind.String);
-            key.SetValue("Server", server, RegistryValueKind.String);
-            key.SetValue("Database", dbname, RegistryValueKind.String);
-            key.SetValue("ShowConnection", showConn, RegistryValueKind.String);
-            key.SetValue("ShowDataBase", showDb, RegistryValueKind.String);
+            using (RegistryKey key = RegeditKey(_keyPath, writable: true, forceCreate: true))
+            {
+                key.SetValue("ProviderName", providerName, RegistryValueKind.String);
+                key.SetValue("Server", server, RegistryValueKind.String);
+                key.SetValue("Database", dbname, RegistryValueKind.String);
+                key.SetValue("ShowConnection", showConn, RegistryValueKind.String);
+                key.SetValue("ShowDataBase", showDb, RegistryValueKind.String);
+            }
         }
 
         public static async void StartService(string serviceName)
         {
-            var services = ServiceController.GetServices();
-            var service = Array.Find(services, c => c.ServiceName.Equals(serviceName));
-            // Not installed: nothing to start.
-            if (service == null) return;
-
-            if (service.CanStop)
+            try
             {
-                service.Stop();
-                await Task.Delay(2000);
+                var services = ServiceController.GetServices();
+                var service = Array.Find(services, c => c.ServiceName.Equals(serviceName));
+                // Not installed: nothing to start.
+                if (service == null) return;
+
+                if (service.CanStop)
+                {
+                    service.Stop();
+                    await Task.Delay(2000);
+                }
+                service.Start();
             }
-            service.Start();
+            catch (Exception)
+            {
+                // A service still stopping throws on Start; nothing awaits this method, so the
+                // caller's next try starts it again and checks whether it answers.
+            }
         }
 
         public static bool Is64BitsSystem()

@@ -87,21 +87,26 @@ namespace Installer.ViewModels
         private async void GetClientProducts()
         {
             ProdutoService produtoService = new ProdutoService();
+            // Back to the start screen drops Cliente while the lookup runs; its result then
+            // belongs to no client and is left.
+            Cliente cliente = Cliente;
 
             try
             {
-                ProdutosCliente = await produtoService.GetByCliente(Cliente.CodigoCRM, Cliente.IsCommunity());
+                var produtos = await produtoService.GetByCliente(cliente.CodigoCRM, cliente.IsCommunity());
+                if (Cliente != cliente) return;
+                ProdutosCliente = produtos;
 
                 // The backup-plan query runs only after the product query succeeds. If either
                 // throws, HasBackupPlan keeps its previous value.
-                BackupStatusPlanDto backupPlan = BackupService.GetPlanFromAPI(Cliente.CodigoCRM);
+                BackupStatusPlanDto backupPlan = BackupService.GetPlanFromAPI(cliente.CodigoCRM);
                 // A null plan or a size of zero both count as no backup plan.
-                Cliente.HasBackupPlan = backupPlan != null && backupPlan.size > 0;
+                cliente.HasBackupPlan = backupPlan != null && backupPlan.size > 0;
             }
             catch (Exception ex)
             {
-                ProdutosClienteGetError = ex;
-                logger.Error(ex, $"Falha ao consultar os produtos do cliente {Cliente.CodigoCRM}");
+                if (Cliente == cliente) ProdutosClienteGetError = ex;
+                logger.Error(ex, $"Falha ao consultar os produtos do cliente {cliente.CodigoCRM}");
             }
         }
 
@@ -123,10 +128,9 @@ namespace Installer.ViewModels
 
                     downloadInfo.ForEach((info) =>
                     {
-                        // Every app id returned must exist among the line's members. Otherwise
-                        // produtoLinha is null, the assignment below throws, and the remaining
-                        // lines are skipped.
+                        // An app id that matches none of the line's members is skipped.
                         Produto produtoLinha = linha.Members.FirstOrDefault((m) => m.IdAplicativoUPDC == info.aplicativo.id);
+                        if (produtoLinha == null) return;
 
                         produtoLinha.Versao = info.versao.numero;
                         produtoLinha.UrlDownload = info.versao.urlDownload;
@@ -263,16 +267,13 @@ namespace Installer.ViewModels
                         OnNextPage(Controls.Restore);
                     }
                     break;
-                // Last throws if no entry has an answer. Afterwards every entry has Restore false
-                // and no backup, so NextRestoreView treats all lines as answered.
+                // Last throws if no entry has an answer. Only the confirmed line is answered
+                // again; the other lines keep their answers.
                 case "RestoreBackupConfirm":
-                    ActiveMainUserControl = new RestoreBackup(Info.RestoresInfo.Last((i) => i.Restore != null).LinhaSistema);
+                    RestoreInfo restoreConfirmado = Info.RestoresInfo.Last((i) => i.Restore != null);
+                    ActiveMainUserControl = new RestoreBackup(restoreConfirmado.LinhaSistema);
                     PropertyChanged(this, new PropertyChangedEventArgs(nameof(ActiveMainUserControl)));
-                    Info.RestoresInfo.ForEach((r) =>
-                    {
-                        r.Backup = null;
-                        r.Restore = false;
-                    });
+                    restoreConfirmado.Clear();
                     OnNextPage(Controls.Restore);
                     break;
             }

@@ -41,10 +41,13 @@ namespace Installer.Views
                 return;
 
             // The pack PHD variant is preferred and only one PHD entry gets ticked. Items that are
-            // already ticked are skipped, so the callback does not run again for them.
-            var libpackPHD = linhaProduto.Members.Find(x => x.Name == "Mellevia Pack (phd)" && GetIsChecked(x) == false);
+            // already ticked are not ticked again, so the callback does not run again for them.
+            var libpackPHD = linhaProduto.Members.Find(x => x.Name == "Mellevia Pack (phd)");
             if (libpackPHD != null)
-                SetIsChecked(libpackPHD, true);
+            {
+                if (GetIsChecked(libpackPHD) == false)
+                    SetIsChecked(libpackPHD, true);
+            }
             else
             {
                 var phd = linhaProduto.Members.Find(x => x.Name == "PHD" && GetIsChecked(x) == false);

@@ -107,10 +107,9 @@ namespace Installer.Views
                     lblBancoDados.FontSize = 15;
                     lblProdutos.FontSize = 20;
                     break;
-                // For Contract it is ellProdutos that turns grey.
                 case Controls.Contract:
-                    ellProdutos.Fill = activeColor;
-                    lblProdutos.FontSize = 15;
+                    ellBancoDados.Fill = activeColor;
+                    lblBancoDados.FontSize = 15;
                     lblContrato.FontSize = 20;
                     break;
                 case Controls.InstallType:

@@ -52,8 +52,9 @@ namespace Installer.Views
 
         private void btnCancelDefaultDB_Click(object sender, RoutedEventArgs e)
         {
-            this.DialogResult = false;
+            // Set before DialogResult, or Window_Closing cancels the close.
             this.canClose = true;
+            this.DialogResult = false;
             Close();
         }
 

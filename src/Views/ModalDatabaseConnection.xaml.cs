@@ -27,14 +27,14 @@ namespace Installer.Views
 			// allowed.
 			if (string.IsNullOrEmpty(this.txtUser.Text) || string.IsNullOrEmpty(this.txtPort.Text)) return;
 
-			// Port zero is refused; for example, "000" parses to 0.
-			if (int.Parse(this.txtPort.Text) == 0) return;
+			// A port that is no number, or zero, is refused; for example, "000" parses to 0.
+			if (!int.TryParse(this.txtPort.Text, out int port) || port == 0) return;
 
 			this.lblStatus.Content = "Conectando";
 
 			this.databaseService.User = this.txtUser.Text;
 			this.databaseService.Password = this.txtPassword.Password;
-			this.databaseService.Port = int.Parse(this.txtPort.Text);
+			this.databaseService.Port = port;
 
 			bool success = await this.databaseService.TryConnect();
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
@@ -27,10 +28,9 @@ namespace Installer.Views
             InitializeComponent();
 
             // The logout page is opened before the login page, with a two-second pause between
-            // them on the UI thread.
+            // them that leaves the UI thread free, so the logout completes.
             this.browserPassaporte.Navigate("https://passport.example/passaporte-rest-api/logout.html");
-            System.Threading.Thread.Sleep(2000);
-            this.browserPassaporte.Navigate("https://passport.example/?idProduto=PRODUCT_ID_PLACEHOLDER&continue=https://www.vendor.example/");
+            Task.Delay(2000).ContinueWith((t) => this.browserPassaporte.Navigate("https://passport.example/?idProduto=PRODUCT_ID_PLACEHOLDER&continue=https://www.vendor.example/"), TaskScheduler.FromCurrentSynchronizationContext());
         }
 
         /// <summary>
@@ -71,14 +71,16 @@ namespace Installer.Views
             string location = uri.ToString();
 
             // For "...?info=ABC&idProduto=7", the token is "ABC". It is the text after "info="
-            // (hence +5) up to "&idProduto". A match at index 0 is ignored, just like no match.
+            // (hence +5) up to "&idProduto". A match at index 0 is ignored, just like no match,
+            // and so is an address without "&idProduto" after it.
             int i = location.IndexOf("info");
 
             if (i > 0)
             {
                 i += 5;
                 int i2 = location.IndexOf("&idProduto");
-                this.Token = location.Substring(i, i2 - i);
+                if (i2 >= i)
+                    this.Token = location.Substring(i, i2 - i);
             }
 
             // Token is never cleared, so once it is set, every later navigation that is not blank

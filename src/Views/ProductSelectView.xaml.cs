@@ -304,11 +304,12 @@ namespace Installer.Views
 
         private async Task<Model.LinhaProduto> ProductsDNT()
         {
-            // This changes the customer's DNT line in place, so a second advance starts from a
-            // list that may already lack Updater or Backup.
+            // Works on a copy, so a second advance starts again from the customer's whole DNT
+            // line, Updater and Backup included.
             Model.LinhaProduto dntProducts = VM.ProdutosCliente.FirstOrDefault(l => l.Name == "DNT");
             if (dntProducts == null)
                 return null;
+            dntProducts = new Model.LinhaProduto(dntProducts.Name, new List<Model.Produto>(dntProducts.Members));
 
             UpdaterService updater = new UpdaterService();
             bool installUpdaer = await updater.NeedInstall();

@@ -94,11 +94,11 @@ namespace Installer.Views
         /// </summary>
         private void RestoreBackup_Loaded(object sender, RoutedEventArgs e)
         {
-            // Without a backup plan the first option (the cloud one) is removed. If this is the
-            // only system line, local is preselected and the file dialog opens at once.
+            // Without a backup plan the cloud option is removed, once. If this is the only system
+            // line, local is preselected and the file dialog opens at once.
             if (!VM.Cliente.HasBackupPlan)
             {
-                stackPanelRestoreOpts.Children.RemoveAt(0);
+                stackPanelRestoreOpts.Children.Remove(rdbtnCloud);
                 if (VM.Info.RestoresInfo.Count == 1)
                 {
                     rdbtnLocal.IsChecked = true;
@@ -121,7 +121,8 @@ namespace Installer.Views
 
         /// <summary>
         /// Compares the bare file name, not the full path, so two different folders holding the
-        /// same name count as a duplicate. Entries with no Backup are skipped.
+        /// same name count as a duplicate. Entries with no Backup, and this line's own earlier
+        /// choice, are skipped.
         /// </summary>
         private bool BackupFileAlreadySelected(string filename, List<RestoreInfo> listRestore)
         {
@@ -130,7 +131,7 @@ namespace Installer.Views
 
             foreach (var restore in listRestore)
             {
-                if (restore.Backup is null) continue;
+                if (restore.Backup is null || restore.LinhaSistema == this.LinhaSistema) continue;
                 
                 // Overwritten on each entry until a match stops the loop; the last value is the
                 // answer.

@@ -249,9 +249,8 @@ namespace Installer.Views
             if (e.DataObject.GetDataPresent(typeof(String)))
             {
                 String text = (String)e.DataObject.GetData(typeof(String));
-                // Only the pasted text is checked here, not the box's current text combined with
-                // it, so the 6-character limit applies to the clipboard content alone.
-                if (!IsValidCRM(text)) e.CancelCommand();
+                // The box's current text is checked with the pasted text, as for typed text.
+                if (!IsValidCRM(inputCRM.Text + text)) e.CancelCommand();
             }
             else e.CancelCommand();
         }
@@ -306,6 +305,8 @@ namespace Installer.Views
 
             var text = inputCPFCNPJ.Text;
             var sanitizedText = regex.Replace(text, "");
+            // Only digits: the text and the caret stay as they are.
+            if (text == sanitizedText) return;
             // Assigning Text raises this handler again. The second pass finds only digits and
             // leaves the text unchanged, so it does not recurse further.
             inputCPFCNPJ.Text = sanitizedText;

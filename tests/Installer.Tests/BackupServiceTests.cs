@@ -86,5 +86,34 @@ namespace Installer.Tests
                 Assert.Equal("Backup corrompido", error.Message);
             }
         }
+
+        [Fact]
+        public async Task Restore_FailsWhenTheServiceRefusesItAndSendsNothing()
+        {
+            using (new FakeServer(8768).Route("/v1/info", 200, "{\"version\":\"1.0.0\"}").Route("/v1/restore", 500, "falha"))
+            using (new FakeSocketServer())
+            {
+                var restore = new DatabaseService().Restore("123456", LocalRestore(), (s, d, p) => { });
+
+                Assert.Same(restore, await Task.WhenAny(restore, Task.Delay(5000)));
+                Assert.False(await restore);
+            }
+        }
+
+        [Fact]
+        public void GetPlan_AsksAgainUntilThePlanOfThatCustomerIsActive()
+        {
+            using (var service = new FakeServer(8768).Route("/v1/storage", 200, "{\"size\":0}"))
+            {
+                Assert.Equal(0, BackupService.GetPlan("654321").size);
+
+                service.Route("/v1/storage", 200, "{\"size\":10}");
+                Assert.Equal(10, BackupService.GetPlan("654321").size);
+
+                service.Route("/v1/storage", 200, "{\"size\":20}");
+                Assert.Equal(20, BackupService.GetPlan("765432").size);
+                Assert.Equal("765432", service.Requests.Last().Crm);
+            }
+        }
     }
 }
